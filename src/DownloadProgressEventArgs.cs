@@ -1,0 +1,8 @@
+using System;
+
+namespace Ixtelin.Updater
+{
+    public class DownloadProgressEventArgs : EventArgs
+    {
+    }
+}
