@@ -13,8 +13,8 @@ namespace Ixtelin.Updater
     public class InstalledModule
     {
         private static readonly ILog Logger = LogManager.GetLogger("InstalledModule");
-        private static readonly string m_keyString = "BASE64_AES_KEY_PLACEHOLDER";
-        private static readonly string m_iv = "BASE64_AES_IV_PLACEHOLDER";
+        private static readonly string m_keyString = "CRt5M7Uo0qwEWfYg90e98OEP9Fkg/cXzqDS+XZpxIgs=";
+        private static readonly string m_iv = "guIArkJP8XNEScNYErUP1Q==";
         private string m_name;
         private Version m_version;
         private Version m_postponedVersion;

@@ -20,6 +20,14 @@ namespace Ixtelin.Updater.Tests
                 extra);
         }
 
+        /// <summary>
+        /// Element by element, so that a null written as an empty element equals the "" read back.
+        /// </summary>
+        internal static string[] Values(XElement serialized)
+        {
+            return serialized.Elements().Select(e => e.Name + "=" + e.Value).ToArray();
+        }
+
         [Fact]
         public void ReadsModuleFromFeedElement()
         {
@@ -68,9 +76,7 @@ namespace Ixtelin.Updater.Tests
 
             var copy = new UpdateModule(module.Serialize());
 
-            // Element by element, so that a null written as an empty element equals the "" read back.
-            Assert.Equal(module.Serialize().Elements().Select(e => e.Name + "=" + e.Value),
-                copy.Serialize().Elements().Select(e => e.Name + "=" + e.Value));
+            Assert.Equal(Values(module.Serialize()), Values(copy.Serialize()));
             Assert.Equal(new uint[] { 7, 3, 99 }, new[] { copy.Device.DeviceId, copy.Device.FirmwareMajor, copy.Device.VendorId });
             Assert.Equal(new Version(1, 0, 0, 0), copy.OldVersion);
             Assert.True(copy.UseSynapseIniForReboot);
