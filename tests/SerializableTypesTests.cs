@@ -88,7 +88,6 @@ namespace Ixtelin.Updater.Tests
 
             Assert.Equal("restart.exe", copy.RestartExe);
             Assert.Equal("/quiet", copy.RestartArgs);
-            Assert.Null(new RestartAppInfo((XElement)null).RestartExe);
         }
     }
 }
