@@ -86,7 +86,7 @@ namespace Ixtelin.Updater
 		/// </summary>
 		private string GetLocalizedValue(XElement valuesElement)
 		{
-			var localizedValues = valuesElement.Elements();
+			var localizedValues = valuesElement?.Elements() ?? Enumerable.Empty<XElement>();
 			foreach (var locValue in localizedValues)
 			{
 				// Both sides go through NormalizeLanguageKey, so a file entry "zh-TW" matches a
@@ -96,8 +96,8 @@ namespace Ixtelin.Updater
 					return (string)locValue.Element("Value");
 				}
 			}
-			// Null tells the caller to use the non-localized value, which may itself be null when
-			// that element is absent.
+			// Null, also when the localized block is absent, tells the caller to use the
+			// non-localized value, which may itself be null when that element is absent.
 			return null;
 		}
 	}

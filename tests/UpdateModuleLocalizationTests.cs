@@ -94,6 +94,17 @@ namespace Ixtelin.Updater.Tests
             Assert.Equal(string.Join(Environment.NewLine, name, text, "- " + bullet, "- Two", ""), material.ToString());
         }
 
+        [Fact]
+        public void MarketingMaterialWithoutLocalizedBlocksTakesPlainValues()
+        {
+            var module = new UpdateModule(UpdateModuleFeedTests.Feed(new XElement("AdditionalMarketingMaterial",
+                "<DisplayName>Name</DisplayName><Description>Text</Description><BulletPoints><Bullet><Value>One</Value></Bullet></BulletPoints>")));
+
+            MarketingMaterial material = module.GetMarketingMaterial("de-DE");
+
+            Assert.Equal(string.Join(Environment.NewLine, "Name", "Text", "- One", ""), material?.ToString());
+        }
+
         [Theory]
         [InlineData("<DisplayName>Name</DisplayName><Unclosed>", false)]
         [InlineData("", false)]
