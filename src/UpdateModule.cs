@@ -670,7 +670,8 @@ namespace Ixtelin.Updater
             // Booleans written as bool content come out as lowercase "true" or "false", which
             // GetAsBool reads back. IsOptionalModule is written inverted from Mandatory. The
             // reboot code is written as "Synapse.ini" or as a decimal number, and
-            // PopulateRebootExitCode accepts both.
+            // PopulateRebootExitCode accepts both. SupportedDevices go back into the
+            // "vendor/device" form that PopulateSupportedDevices reads.
             XElement serialized = new XElement("Module",
                 new XElement("AdminPrivilegeRequired", AdminRequired ? "true" : "false"),
                 new XElement("Checksum", Checksum),
@@ -700,6 +701,10 @@ namespace Ixtelin.Updater
                 new XElement("IsProductPrimaryModule", IsMainModule),
                 new XElement("IconUrl", IconUrl),
                 new XElement("IsOptionalModule", !Mandatory),
+                new XElement("Visible", IsVisible),
+                new XElement("SynapseRestartRequired", ApplicationRestartRequired),
+                new XElement("SubmoduleRestartRequired", SubmoduleRestartRequired),
+                new XElement("VID_PID_List", string.Join(";", SupportedDevices.Select(d => d.VendorId + "/" + ((uint)d.FirmwareMajor << 16 | d.DeviceId)))),
                 new XElement("MarketingUrl", MarketingUrl),
                 new XElement("UninstallFilePath", UninstallFilePath),
                 new XElement("UninstallFilePathRegistryKey", UninstallFilePathRegistryKey),

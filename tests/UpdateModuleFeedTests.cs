@@ -68,6 +68,9 @@ namespace Ixtelin.Updater.Tests
                 new XElement("ReleaseNotes", "notes"),
                 new XElement("Status", "Downloaded"),
                 new XElement("ModuleType", "Firmware"),
+                new XElement("Visible", "false"),
+                new XElement("SynapseRestartRequired", "false"),
+                new XElement("SubmoduleRestartRequired", "false"),
                 new XElement("UninstallFilePath", "C:\\u.exe"),
                 new XElement("LocalizedDisplayName", "<LocalizedString/>"),
                 new XElement("ModuleDependencies", new XElement("ModuleDependency", "Core")),
@@ -81,6 +84,11 @@ namespace Ixtelin.Updater.Tests
             Assert.Equal(new Version(1, 0, 0, 0), copy.OldVersion);
             Assert.True(copy.UseSynapseIniForReboot);
             Assert.Equal(CompressionTypes.Rar, copy.CompressionType);
+            Assert.Equal(new[] { false, false, false }, new[] { copy.IsVisible, copy.ApplicationRestartRequired, copy.SubmoduleRestartRequired });
+
+            var configurator = new UpdateModule(new UpdateModule(Feed(new XElement("VID_PID_List", "1234/131077;10/65537"))).Serialize());
+            Assert.Equal(new[] { "5/2/1234", "1/1/10" },
+                configurator.SupportedDevices.Select(d => d.DeviceId + "/" + d.FirmwareMajor + "/" + d.VendorId));
         }
     }
 }
