@@ -662,14 +662,19 @@ namespace Ixtelin.Updater
 
             var buf = Convert.FromBase64String(encryptedData);
             var decrypted = new byte[buf.Length];
-            int read;
+            int read = 0;
+            int count;
 
             try
             {
                 using (MemoryStream ms = new MemoryStream(buf))
                 using (CryptoStream cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Read))
                 {
-                    read = cs.Read(decrypted, 0, decrypted.Length);
+                    // Read may return fewer bytes than asked, so it is called until the end.
+                    while ((count = cs.Read(decrypted, read, decrypted.Length - read)) > 0)
+                    {
+                        read += count;
+                    }
                 }
 
                 string result = System.Text.Encoding.UTF8.GetString(decrypted, 0, read).TrimEnd("\0".ToCharArray());

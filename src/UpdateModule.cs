@@ -607,8 +607,12 @@ namespace Ixtelin.Updater
 
             if (element != null)
             {
-                // Matching ignores case. The default applies when the element is absent.
-                Enum.TryParse(element.Value, true, out val);
+                // Matching ignores case. The default applies when the element is absent or its
+                // text is not a member.
+                if (!Enum.TryParse(element.Value, true, out val))
+                {
+                    val = defaultValue;
+                }
             }
 
             return val;
