@@ -16,7 +16,7 @@ namespace Ixtelin.Updater
     /// This class represents a single module of an update.
     /// An update is a collection of modules.
     /// </summary>
-    public class UpdateModule : ActionService.IIxtelinSerializable
+    public class UpdateModule : IIxtelinSerializable
     {
         /// <summary>
         /// Property initializers still apply: Mandatory is true, Type is Configurator,
@@ -136,14 +136,12 @@ namespace Ixtelin.Updater
             // Windows. Replacing LF first would turn CRLF into CR CRLF. Tabs become one space.
             ReleaseNotes = ReleaseNotes.Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", Environment.NewLine).Replace("\t", " ");
 
-            string downloadPath = Path.Combine(new string[]
-			    {
-				    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-				    "Ixtelin",
-				    "Ixtelin Central",
-				    "Update",
-                    "Downloads"
-			    });
+            string downloadPath = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                "Ixtelin",
+                "Ixtelin Central",
+                "Update",
+                "Downloads");
 
             // Every module gets a FullPath under CommonApplicationData\Ixtelin\Ixtelin
             // Central\Update\Downloads. The check in SetDownloadPath runs against this folder.
