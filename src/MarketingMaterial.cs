@@ -53,14 +53,14 @@ namespace Ixtelin.Updater
 		}
 		private void PopulateName(XElement marketingElement)
 		{
-			var nameElement = (string)(marketingElement.Element("DisplayName"));
-			Name = GetLocalizedValue(marketingElement.Element("DisplayNameLocalized")) ?? nameElement;
+			var displayName = (string)marketingElement.Element("DisplayName");
+			Name = GetLocalizedValue(marketingElement.Element("DisplayNameLocalized")) ?? displayName;
 		}
 
 		private void PopulateDescription(XElement marketingElement)
 		{
-			var descriptionElement = (string)(marketingElement.Element("Description"));
-			Description = GetLocalizedValue(marketingElement.Element("DescriptionLocalized")) ?? descriptionElement;
+			var description = (string)marketingElement.Element("Description");
+			Description = GetLocalizedValue(marketingElement.Element("DescriptionLocalized")) ?? description;
 		}
 
 		private void PopulateBulletPoints(XElement marketingElement)
@@ -91,7 +91,7 @@ namespace Ixtelin.Updater
 			{
 				// Both sides go through NormalizeLanguageKey, so a file entry "zh-TW" matches a
 				// requested "zh-CHT" and the reverse.
-				if (NormalizeLanguageKey((string)(locValue.Element("LanguageCultureName"))) == m_languageKey)
+				if (NormalizeLanguageKey((string)locValue.Element("LanguageCultureName")) == m_languageKey)
 				{
 					return (string)locValue.Element("Value");
 				}

@@ -66,7 +66,7 @@ namespace Ixtelin.Updater {
                 // exp is the whole power of 1024 in Size, so 1536 gives exp 1 and prints "1.50
                 // KB", and 1048576 gives exp 2 and prints "1.00 MB".
                 int exp = (int)(Math.Log(this.Size) / Math.Log(byteDescriptor));
-                string descriptor = "KMGTPE"[exp - 1].ToString() ?? "";
+                string descriptor = "KMGTPE"[exp - 1].ToString();
                 return String.Format("{0:F2} {1}B", this.Size / Math.Pow(byteDescriptor, exp), descriptor);
             }
         }
