@@ -277,9 +277,7 @@ namespace Ixtelin.Updater
             }
 
             var resultIcon = Path.Combine(IconsFolderPath, theme, fileName);
-            resultIcon = File.Exists(resultIcon) ? resultIcon : null;
-
-            return resultIcon;
+            return File.Exists(resultIcon) ? resultIcon : null;
         }
 
         public string GetDescription(string languageKey)
@@ -397,18 +395,18 @@ namespace Ixtelin.Updater
             return isUpdated;
         }
 
-        private List<IconSource> GetIconSourceData(string localizedXml)
+        private List<IconSource> GetIconSourceData(string iconSourcesXml)
         {
             try
             {
-                if (string.IsNullOrEmpty(localizedXml))
+                if (string.IsNullOrEmpty(iconSourcesXml))
                 {
                     return null;
                 }
 
                 var sb = new StringBuilder();
                 sb.AppendLine("<ArrayOfIconSource>");
-                sb.AppendLine(localizedXml);
+                sb.AppendLine(iconSourcesXml);
                 sb.AppendLine("</ArrayOfIconSource>");
 
                 var elements = XDocument.Parse(sb.ToString()).Descendants("IconSource")?.ToList();
@@ -463,14 +461,11 @@ namespace Ixtelin.Updater
             return result;
         }
 
-        private string GetIconSourceValue(string localizedXml, string theme)
+        private string GetIconSourceValue(string iconSourcesXml, string theme)
         {
             try
             {
-                var iconSource = GetIconSourceData(localizedXml)?.FirstOrDefault(x => x.Theme == theme);
-                var result = iconSource?.Url;
-
-                return result;
+                return GetIconSourceData(iconSourcesXml)?.FirstOrDefault(x => x.Theme == theme)?.Url;
             }
             catch (Exception e)
             {
@@ -677,8 +672,7 @@ namespace Ixtelin.Updater
                     }
                 }
 
-                string result = System.Text.Encoding.UTF8.GetString(decrypted, 0, read).TrimEnd("\0".ToCharArray());
-                return result;
+                return Encoding.UTF8.GetString(decrypted, 0, read).TrimEnd("\0".ToCharArray());
             }
             catch (Exception e)
             {

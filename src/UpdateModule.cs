@@ -906,8 +906,7 @@ namespace Ixtelin.Updater
             // The theme also names the subfolder: IconsFolderPath\theme\file. Returns null when
             // that file is not on disk yet.
             string cachedFile = Path.Combine(IconsFolderPath, theme, fileName);
-            cachedFile = File.Exists(cachedFile) ? cachedFile : null;
-            return cachedFile;
+            return File.Exists(cachedFile) ? cachedFile : null;
         }
 
         /// <summary>
@@ -1179,13 +1178,13 @@ namespace Ixtelin.Updater
         /// <summary>
         /// Builds the icon source list from the xml snippet.
         /// </summary>
-        /// <param name="localizedXml">The xml snippet.</param>
+        /// <param name="iconSourcesXml">The xml snippet.</param>
         /// <returns>The list of icon source.</returns>
-        private List<IconSource> GetIconSourceData(string localizedXml)
+        private List<IconSource> GetIconSourceData(string iconSourcesXml)
         {
             try
             {
-                if (string.IsNullOrEmpty(localizedXml))
+                if (string.IsNullOrEmpty(iconSourcesXml))
                 {
                     // Returns null for empty input but an empty list when parsing fails, so
                     // callers of GetAllIconSources must handle both.
@@ -1195,7 +1194,7 @@ namespace Ixtelin.Updater
                 // the icon sources field is a list of theme and url objects
                 var xmlBuilder = new StringBuilder();
                 xmlBuilder.AppendLine("<ArrayOfIconSource>");
-                xmlBuilder.AppendLine(localizedXml);
+                xmlBuilder.AppendLine(iconSourcesXml);
                 xmlBuilder.AppendLine("</ArrayOfIconSource>");
 
                 var localizedElements = XDocument.Parse(xmlBuilder.ToString()).Descendants("IconSource")?.ToList();
@@ -1237,16 +1236,16 @@ namespace Ixtelin.Updater
         /// <summary>
         /// Finds the icon source matching the theme.
         /// </summary>
-        /// <param name="localizedXml">The xml snippet.</param>
+        /// <param name="iconSourcesXml">The xml snippet.</param>
         /// <param name="theme">The color theme.</param>
         /// <returns>The icon source.</returns>
-        private string GetIconSourceValue(string localizedXml, string theme)
+        private string GetIconSourceValue(string iconSourcesXml, string theme)
         {
             try
             {
                 // The first matching theme wins and the comparison is case-sensitive. No match
                 // returns null.
-                return GetIconSourceData(localizedXml).FirstOrDefault(x => x.Theme == theme)?.Url;
+                return GetIconSourceData(iconSourcesXml).FirstOrDefault(x => x.Theme == theme)?.Url;
             }
             catch (Exception e)
             {
